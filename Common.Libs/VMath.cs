@@ -95,10 +95,13 @@ namespace Common.Libs.VMath
             return new Quatf(w, -x, -y, -z);
         }
 
-        /// <summary>Rotates v by this (unit) quaternion: q v q*.</summary>
+        /// <summary>
+        /// Turns v by the inverse of this (unit) quaternion, q* v q: a camera's rotation maps the
+        /// world into the view, so this takes view directions (forward -Z, up Y) into the world.
+        /// </summary>
         public Vec3f Rotate(Vec3f v)
         {
-            return (this * new Quatf(0, v.x, v.y, v.z) * Conjugate()).Vector;
+            return (Conjugate() * new Quatf(0, v.x, v.y, v.z) * this).Vector;
         }
 
         /// <summary>Hamilton product.</summary>

@@ -18,6 +18,7 @@ using Common.Libs.MiscFunctions;
 using Common.Libs.VMath;
 
 using Color = System.Drawing.Color;
+using MouseEventArgs = System.Windows.Forms.MouseEventArgs;
 using Timer = Common.Libs.ParallelFunctions.Timer;
 
 namespace ModelingViewer
@@ -393,6 +394,8 @@ namespace ModelingViewer
                 })});
             }
 
+            this.ContextMenu = contextmenu;
+
             // User is selected again after all handlers are attached, so the tool strip checks
             // match the non-cam0 start.
             if (!cam0)
@@ -515,7 +518,8 @@ namespace ModelingViewer
                 case ViewSelections.BestView:
                     return (SmoothedCamera ? 5 + modeoffset : 1);
                 case ViewSelections.User:
-                    return 7;
+                    // The user camera is the one SetCluster appends after the eight above.
+                    return 8;
                 default:
                     throw new Exception("Unimplemented ViewSelection: " + ViewSelection.Val);
             }
@@ -684,7 +688,9 @@ namespace ModelingViewer
             temp.Save(snapshotfilename);
             temp.Dispose();
 
+            depth.Save(debugfilename);
             depth.Dispose();
+            mask.Save(maskfilename);
             mask.Dispose();
 
             Console.WriteLine("Saved snapshot to "+snapshotfilename);

@@ -7,6 +7,11 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.ComponentModel;
 
+using Common.Libs.MiscFunctions;
+using Common.Libs.ParallelFunctions;
+
+using Timer = Common.Libs.ParallelFunctions.Timer;
+
 namespace ModelingViewer
 {
 	/// <summary>
@@ -427,8 +432,8 @@ namespace ModelingViewer
 			if (mode.Val == TimelineModes.Global)
 			{
 				indsub = 0;
-				// With indend = indmax - 1, the last cluster begins at xright + 1.
-				indend = indmax - 1;
+				// The last cluster is counted inclusively, as in Local mode, so it ends at xright + 1.
+				indend = indmax;
 			}
 			else
 			{

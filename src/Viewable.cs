@@ -185,6 +185,8 @@ namespace ModelingViewer
                 if (renderHighlights == value) return;
 
                 renderHighlights = value;
+                // The flattened caches bake in the highlight mode, so they are dropped too.
+                fireDataChangedEvent();
                 fireViewOptionsChangedEvent();
             }
         }

@@ -117,10 +117,12 @@ namespace ModelingViewer.Tests
         }
 
         [Fact]
-        public void RotateQuarterTurnAboutYMapsXToMinusZ()
+        public void RotateTakesViewDirectionsIntoTheWorld()
         {
-            var q = Quatf.FromAxisAngle(Vec3f.Y, (float)Math.PI / 2);
-            Near(-Vec3f.Z, q.Rotate(Vec3f.X));
+            // the viewer's front view: it looks along +Y with +Z up
+            var q = new Quatf(0.707107f, -0.707107f, 0, 0);
+            Near(Vec3f.Y, q.Rotate(-Vec3f.Z));
+            Near(Vec3f.Z, q.Rotate(Vec3f.Y));
         }
 
         [Fact]
