@@ -593,7 +593,7 @@ namespace ModelingViewer
                 qtar = rotation;
                 vtar = target;
                 dtar = distance;
-                Camera.Set(target, rotation, distance, orthographic);
+                ViewUser.Set(target, rotation, distance, orthographic);
             }
         }
         public bool CameraReady

@@ -97,6 +97,8 @@ namespace ModelingViewer
             try
             {
                 GL.Enable(EnableCap.DepthTest);
+                // Annotations are drawn over the mesh at the same depth, after it.
+                GL.DepthFunc(DepthFunction.Lequal);
                 GL.Enable(EnableCap.Blend);
                 GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
                 Color c = RenderOptBackColor.Val;
