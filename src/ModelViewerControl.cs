@@ -639,8 +639,9 @@ namespace ModelingViewer
             String maskfilename = $"{filename}{snapshotcount:0000}m.png";
 
             // Works on a copy, so a render that rewrites screenshot during the save does not
-            // change the pixels being read.
-            Bitmap temp = new Bitmap(this.screenshot);
+            // change the pixels being read. (Mono's RotateFlip leaves a new Bitmap(image) copy
+            // unflipped; a Clone flips.)
+            Bitmap temp = (Bitmap)this.screenshot.Clone();
             Bitmap depth = new Bitmap(this.Width, this.Height);
             Bitmap mask = new Bitmap(this.Width, this.Height);
             // rmin starts at 1 and rmax at 0, so only pixels with depth below 1 (actual geometry)
