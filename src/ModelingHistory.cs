@@ -95,16 +95,16 @@ namespace ModelingViewer
                     switch (words[0])
                     {
                         case "camera":
-                            snap.CameraTarget = new Vec3f(F(words[1]), F(words[2]), F(words[3]));
-                            snap.CameraRotation = new Quatf(F(words[4]), F(words[5]), F(words[6]), F(words[7]));
-                            snap.CameraDistance = F(words[8]);
+                            snap.CameraTarget = new Vec3f(ParseFloat(words[1]), ParseFloat(words[2]), ParseFloat(words[3]));
+                            snap.CameraRotation = new Quatf(ParseFloat(words[4]), ParseFloat(words[5]), ParseFloat(words[6]), ParseFloat(words[7]));
+                            snap.CameraDistance = ParseFloat(words[8]);
                             snap.CameraOrtho = words[9] == "1";
                             break;
                         case "v":
                             int uid = int.Parse(words[1], CultureInfo.InvariantCulture);
                             snap.IndexOf[uid] = snap.UIDs.Count;
                             snap.UIDs.Add(uid);
-                            snap.Positions.Add(new Vec3f(F(words[2]), F(words[3]), F(words[4])));
+                            snap.Positions.Add(new Vec3f(ParseFloat(words[2]), ParseFloat(words[3]), ParseFloat(words[4])));
                             snap.Selected.Add(words.Skip(5).Contains("s"));
                             snap.Hidden.Add(words.Skip(5).Contains("h"));
                             UniqueVertCount = Math.Max(UniqueVertCount, uid + 1);
@@ -140,7 +140,7 @@ namespace ModelingViewer
             BuildLayers();
         }
 
-        static float F(string s)
+        static float ParseFloat(string s)
         {
             return float.Parse(s, CultureInfo.InvariantCulture);
         }
