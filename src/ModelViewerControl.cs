@@ -371,7 +371,7 @@ namespace ModelingViewer
                         new MenuItem("Use Final Positions", (c, e) =>
                         {
                             RenderOptUseFinalPos.Toggle();
-                            SetCluster(layer, cluster);
+                            SetCluster(layer, cluster, true);
                         }),
                     }),
                     new MenuItem("Print ViewUser", (c, e) =>
@@ -1460,8 +1460,9 @@ namespace ModelingViewer
             float aspect = (float)w / h;
             float mx0 = 2f * mx / w - 1; float my0 = 1 - 2f * my / h;
             
-            // unproject border of brush on the mouse position, get a distance for visibility test
-            Vec3f worldpos = Unproject2DTo3D(new Vec3f(mx0, my0, 0.125f));
+            // unproject border of brush on the mouse position at the depth RenderTool draws the
+            // circle at, get a distance for visibility test
+            Vec3f worldpos = Unproject2DTo3D(new Vec3f(mx0, my0, -0.95f));
             float scale = ViewUser.GetOrtho() ? 1.0f / (float)ViewUser.Scale * 8.0f : 1.0f / 600;
             Vec3f viewable_right = ViewUser.GetRight() * (float) BrushSize * scale;
             Vec3f borderpos = Project3DTo2D(worldpos);

@@ -432,8 +432,8 @@ namespace ModelingViewer
 			if (mode.Val == TimelineModes.Global)
 			{
 				indsub = 0;
-				// The last cluster is counted inclusively, as in Local mode, so it ends at xright + 1.
-				indend = indmax;
+				// With indend = indmax - 1, the last cluster begins at xright + 1.
+				indend = Math.Max(indmax - 1, 0);
 			}
 			else
 			{

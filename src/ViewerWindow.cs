@@ -489,10 +489,10 @@ namespace ModelingViewer
             int start0 = timeline.GetIndex0ViewWindowStart();
             int end0 = timeline.GetIndex0ViewWindowEnd();
             int start = hist.CurrentLevel.Val.GetClusterIndex(start0);
-            // Cluster indices of the viewing window's bounds. The end index is exclusive, as
-            // CacheViewables expects.
-            int end = hist.CurrentLevel.Val.GetClusterIndex(end0); //always end-exclusive so we won't need to +1 here
-            timeline.GetCurrentLayer().CacheViewables(200, start, end);
+            // Cluster indices of the viewing window's bounds. The window holds its end cluster,
+            // and CacheViewables takes an exclusive end, hence the +1.
+            int end = hist.CurrentLevel.Val.GetClusterIndex(end0);
+            timeline.GetCurrentLayer().CacheViewables(200, start, end + 1);
 
             Console.WriteLine("done");
 
@@ -559,6 +559,8 @@ namespace ModelingViewer
             }
 
             snapshotting = true;
+            // The orbit moves the user camera, so it is shown, as after a manual camera move.
+            viewer.ViewSelection.Set(ViewSelections.User);
 
             new Thread(new ThreadStart(delegate() 
             {
@@ -583,7 +585,7 @@ namespace ModelingViewer
                 {
                     viewer.SaveSnapshot(snapfilename);
                     viewer.ViewUser.Set(origc);
-                    viewer.ViewUser.OrbitTarget(rotstepsize*i);
+                    viewer.ViewUser.OrbitTarget(rotstepsize*(i+1));
        
                     System.Threading.Thread.Sleep(10);
                     while (viewer.HasRendered == false || viewer.IsRendering == true || viewer.CameraReady == false)
@@ -814,14 +816,14 @@ namespace ModelingViewer
                     int winstart0 = timeline.GetIndex0ViewWindowStart();
                     int winend0 = timeline.GetIndex0ViewWindowEnd();
 
-                    // The cluster index range runs from winstart to winend, end-exclusive,
+                    // The cluster index range runs from winstart to winend, both inclusive,
                     // matching the loop below.
                     int winstart = hist.CurrentLevel.Val.GetClusterIndex(winstart0);
                     int winend = hist.CurrentLevel.Val.GetClusterIndex(winend0);
 
                     Console.WriteLine("{0}, {1}-{2}", hist.CurrentLevel.Val.Level, winstart0, winend0);
                     List<Cluster> curclusters = hist.CurrentLevel.Val.GetClusters();
-                    for (int i = winstart; i < winend; i++)
+                    for (int i = winstart; i <= winend; i++)
                     {
                         Console.WriteLine("{0}", curclusters[i].GetOTag());
                     }

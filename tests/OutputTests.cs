@@ -72,6 +72,29 @@ namespace ModelingViewer.Tests
         }
 
         [Fact]
+        public void PrintOTagsInViewWindowPrintsEveryClusterOfTheWindow()
+        {
+            try
+            {
+                var hist = TestSupport.LoadExample();
+                var tl = Timeline.timeline = new Timeline(hist);
+                using (var win = new ViewerWindow(hist))
+                {
+                    var info = (ToolStripDropDownButton)typeof(ViewerWindow).GetField("tsbInfo",
+                        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(win);
+                    var print = info.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "Print OTags in View Window");
+                    var lines = Capture(print.PerformClick).Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+                    var level = hist.CurrentLevel.Val;
+                    int first = level.GetClusterIndex(tl.GetIndex0ViewWindowStart()), last = level.GetClusterIndex(tl.GetIndex0ViewWindowEnd());
+                    Assert.True(last > first);
+                    var expected = level.GetClusters().Skip(first).Take(last - first + 1).Select(c => c.GetOTag());
+                    Assert.Equal(expected, lines.Skip(1).Take(lines.Count - 2));
+                }
+            }
+            finally { TestSupport.EndThreads(); }
+        }
+
+        [Fact]
         public void SaveSnapshotWritesColourDepthAndMaskImagesAndCounts()
         {
             var h = TestSupport.LoadExample();

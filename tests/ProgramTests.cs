@@ -198,7 +198,7 @@ namespace ModelingViewer.Tests
         }
 
         [Fact]
-        public void GlobalMappingGivesEveryClusterWidth()
+        public void GlobalMappingPutsTheLastClusterAtTheRightEnd()
         {
             foreach (var hist in new[] { TestSupport.LoadText("snapshot a.b", "v 0 0 0 0"), TestSupport.LoadExample() })
             {
@@ -208,11 +208,11 @@ namespace ModelingViewer.Tests
                     tl.Size = new Size(460, 50);
                     tl.InitializeControl();
                     int last = hist.SnapshotCount - 1;
-                    float x0 = tl.MapClusterIndexToControl(0), xl = tl.MapClusterIndexToControl(last);
-                    float step = last > 0 ? (xl - x0) / last : 0;
-                    Assert.False(float.IsNaN(x0) || float.IsInfinity(x0));
-                    Assert.True(xl + step < tl.Width - 20 + 1.5f, "last cluster starts at " + xl);
-                    Assert.Equal(last, tl.MapControlToClusterIndex(tl.Width - 21));
+                    float xl = tl.MapClusterIndexToControl(last);
+                    Assert.False(float.IsNaN(xl) || float.IsInfinity(xl));
+                    if (last > 0)
+                        Assert.InRange(xl, tl.Width - 19.5f, tl.Width - 18.5f);
+                    Assert.Equal(last, tl.MapControlToClusterIndex(tl.Width - 19));
                 });
             }
         }
