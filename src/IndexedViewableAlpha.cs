@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Common.Libs.VMath;
@@ -45,7 +46,7 @@ namespace ModelingViewer
                     var kept = new List<int>(v.Indices[g].Length);
                     for (int i = 0; i + size <= v.Indices[g].Length; i += size)
                     {
-                        var element = v.Indices[g].Skip(i).Take(size);
+                        var element = new ArraySegment<int>(v.Indices[g], i, size);
                         if (element.All(ind => v.Colors[ind].w > 0))
                             kept.AddRange(element);
                     }
