@@ -476,17 +476,20 @@ namespace ModelingViewer
             // Each 5 ms tick advances the blend by EaseSpeed. At 0.03 the move takes 34 ticks,
             // about 170 ms nominally, and t is clamped so it ends exactly at 1 and stops the
             // timer.
-            smootht = Math.Min(smootht + EaseSpeed, 1);
-            if (smootht == 1)
-                smoothtimer.Enabled = false;
+            lock (smoothtimer)
+            {
+                smootht = Math.Min(smootht + EaseSpeed, 1);
+                if (smootht == 1)
+                    smoothtimer.Enabled = false;
 
-            var q = Quatf.Slerp(qsrc, qtar, smootht);
-            // Target and distance are blended linearly, and rotation with slerp so the orientation
-            // stays a unit quaternion throughout.
-            var v = vsrc * (1 - smootht) + vtar * smootht;
-            var d = dsrc * (1 - smootht) + dtar * smootht;
-            ViewUser.Set(v, q, d);
-            RefreshControl();
+                var q = Quatf.Slerp(qsrc, qtar, smootht);
+                // Target and distance are blended linearly, and rotation with slerp so the
+                // orientation stays a unit quaternion throughout.
+                var v = vsrc * (1 - smootht) + vtar * smootht;
+                var d = dsrc * (1 - smootht) + dtar * smootht;
+                ViewUser.Set(v, q, d);
+                RefreshControl();
+            }
         }
 
         private int GetViewIndex()
@@ -565,20 +568,23 @@ namespace ModelingViewer
             }
             if (ViewEasing)
             {
-                // The timer is stopped before the sources are reset, so no tick can mix the old t
-                // with the new endpoints.
-                smoothtimer.Enabled = false;
-                smootht = 0;
+                // The timer is stopped and the sources are reset under the lock that each tick
+                // holds, so no tick in flight can mix the old t with the new endpoints.
+                lock (smoothtimer)
+                {
+                    smoothtimer.Enabled = false;
+                    smootht = 0;
 
-                // The ease always starts from the current user camera, so a new view request in
-                // the middle of an ease continues smoothly from where the camera is.
-                qsrc = ViewUser.GetRotation();
-                vsrc = ViewUser.GetTarget();
-                dsrc = ViewUser.GetDistance();
+                    // The ease always starts from the current user camera, so a new view request in
+                    // the middle of an ease continues smoothly from where the camera is.
+                    qsrc = ViewUser.GetRotation();
+                    vsrc = ViewUser.GetTarget();
+                    dsrc = ViewUser.GetDistance();
 
-                qtar = rotation;
-                vtar = target;
-                dtar = distance;
+                    qtar = rotation;
+                    vtar = target;
+                    dtar = distance;
+                }
                 // Projection mode cannot be interpolated, so it switches immediately while the
                 // pose eases.
                 ViewUser.Ortho.Set(orthographic);
@@ -707,10 +713,10 @@ namespace ModelingViewer
 
         public override void RenderData()
         {
-            CurrentlyRendering = true;
             var viewables = this.viewables;
             if (viewables == null || viewables.Length == 0)
                 return;
+            CurrentlyRendering = true;
 
             var starttime = DateTime.Now;
 
@@ -862,7 +868,7 @@ namespace ModelingViewer
                 msrunning += -mstimes[curavgpos] + msnow;
                 mstimes[curavgpos] = msnow;
                 curavgpos = (++curavgpos) % avgwindow;
-                runwindow = Math.Max(runwindow, curavgpos);
+                runwindow = Math.Min(runwindow + 1, avgwindow);
                 double msavg = msrunning / runwindow;
                 String sdurtime = $"Render: {msnow:0.00},{msavg:0.00}";
                 gltext.WriteString(left, ref top, sdurtime, GLTextPosition.LeftTop);

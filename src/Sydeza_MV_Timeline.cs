@@ -106,7 +106,7 @@ namespace ModelingViewer
 
 			var count = intindices.Count;
 			if (count == 0)
-				return new[] { clustering.GetClusterIndex(i0Current.Val) };
+				return new[] { clustering.GetCluster(i0Current.Val).start };
 
 			var icount = Math.Min(count, intervalcount);
 			var intervalindices = new int[icount];
@@ -393,6 +393,8 @@ namespace ModelingViewer
 			//always updates the cached buffer and transforms
 			//this is necessary as this function is also the resize function
 
+			if (gCached != null) gCached.Dispose();
+			if (bmpCached != null) bmpCached.Dispose();
 			bmpCached = new Bitmap(Width, Height);
 			gCached = Graphics.FromImage(bmpCached);
 			gCached.CompositingQuality = CompositingQuality.HighSpeed;
@@ -840,11 +842,12 @@ namespace ModelingViewer
 		{
 			var indpre = SnapIndex0ToUnfilteredCluster(i0, -1);
 			var indpost = SnapIndex0ToUnfilteredCluster(i0, 1);
+			var ind = MapIndex0ToClusterIndex(i0);
 
 			if (indpre == -1) return indpost;
 			if (indpost == -1) return indpre;
 
-			if (((i0 - indpre) < (indpost - i0)))
+			if (((ind - indpre) < (indpost - ind)))
 				return indpre;
 			return indpost;
 		}

@@ -67,6 +67,29 @@ namespace ModelingViewer.Tests
         }
 
         [Fact]
+        public void FilteringTheCurrentClusterKeepsToItsPlace()
+        {
+            // top level: ... 15-15:visible.reveal 16-16:transform.translate 17-17:undo.undo 18-21:topo.extrude ...
+            var hist = TestSupport.LoadExample();
+            var filters = new Filtering[] { new FilteringNameStartsWith("t", "transform", false),
+                new FilteringName("u", "undo.undo", false), new UnFilteringNameStartsWith("a", "none", false) };
+            hist.Filters.AddFilters(filters);
+            WithTimeline(hist, tl =>
+            {
+                tl.CurrentToFirst();
+                while (tl.GetCurrentCluster().start != 16)
+                    tl.CurrentToNext();
+                filters[0].Enabled.Set(true);
+                filters[1].Enabled.Set(true);
+                // one cluster back is nearer than two ahead
+                Assert.Equal(15, tl.GetCurrentCluster().start);
+                filters[2].Enabled.Set(true);
+                // with the whole window filtered, its one interval is the current snapshot
+                Assert.Equal(new[] { 16 }, tl.GetViewWindowIntervals());
+            });
+        }
+
+        [Fact]
         public void LevelChangesAreFollowedByTheTimeline()
         {
             var hist = TestSupport.LoadExample();
