@@ -106,7 +106,7 @@ namespace ModelingViewer
 
 			var count = intindices.Count;
 			if (count == 0)
-				return new[] { clustering.GetCluster(i0Current.Val).start };
+				return new[] { SnapIndex0ToClusterIndex0Start(i0Current.Val) };
 
 			var icount = Math.Min(count, intervalcount);
 			var intervalindices = new int[icount];
