@@ -10,8 +10,6 @@ using System.ComponentModel;
 using Common.Libs.MiscFunctions;
 using Common.Libs.ParallelFunctions;
 
-using Timer = Common.Libs.ParallelFunctions.Timer;
-
 namespace ModelingViewer
 {
 	/// <summary>
@@ -36,7 +34,7 @@ namespace ModelingViewer
 		{
 			// The argument is true while a mouse gesture is active. OnMouseUp resets the state
 			// first, so later programmatic changes report false.
-			if (Index0CurrentChanged != null) Index0CurrentChanged(mousestate == MouseStates.Nothing ? false : true);
+			if (Index0CurrentChanged != null) Index0CurrentChanged(mousestate != MouseStates.Nothing);
 		}
 
 		#endregion
@@ -90,10 +88,6 @@ namespace ModelingViewer
 		/// </summary>
 		public int[] GetViewWindowIntervals()
 		{
-			var filteringSet = history.Filters;
-
-			var clusters = new List<Cluster>(lstClusters);
-
 			var intindices = new List<int>();
 			var indmin = clustering.GetClusterIndex(i0WindowMin.Val);
 			var indmax = clustering.GetClusterIndex(i0WindowMax.Val);
@@ -115,9 +109,9 @@ namespace ModelingViewer
 				// Example: with 10 unfiltered clusters and 4 intervals, z = i*9/3 gives positions
 				// 0, 3, 6 and 9. With one interval the float expression is 0/0, and Math.Max keeps
 				// a negative cast result at 0.
-				var z = (int)((float)i * (float)(count - 1) / (float)(icount - 1));
+				var z = (int)((float)i * (count - 1) / (icount - 1));
 				z = Math.Max(0, z);
-				var cluster = clusters[intindices[z]];
+				var cluster = lstClusters[intindices[z]];
 				intervalindices[i] = cluster.start;
 			}
 
@@ -547,8 +541,7 @@ namespace ModelingViewer
 		{
 			var g = e.Graphics;
 
-			Bitmap back = null;
-			var _ = Timer.GetExecutionTime_ms(() => { back = GetBackgroundBitmap(); });
+			var back = GetBackgroundBitmap();
 			g.DrawImageUnscaled(back, 0, 0);
 
 			// An index of -1, meaning everything is filtered, is clamped to cluster 0 by the
