@@ -1114,9 +1114,8 @@ namespace ModelingViewer
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
-            // 0x100 and 0x104 are WM_KEYDOWN and WM_SYSKEYDOWN, so keys react on press only and
-            // also with Alt held.
-            if (msg.Msg == 0x100 || msg.Msg == 0x104)
+            // Keys react on press only, and also with Alt held.
+            if (msg.Msg == ViewerWindow.WM_KEYDOWN || msg.Msg == ViewerWindow.WM_SYSKEYDOWN)
             {
                 switch (keyData)
                 {

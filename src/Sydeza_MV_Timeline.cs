@@ -552,9 +552,8 @@ namespace ModelingViewer
 
 		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
 		{
-			// 0x100 and 0x104 are WM_KEYDOWN and WM_SYSKEYDOWN. Returning true for Tab consumes it
-			// before focus navigation sees it.
-			if ((msg.Msg == 0x104) || (msg.Msg == 0x100))
+			// Returning true for Tab consumes it before focus navigation sees it.
+			if ((msg.Msg == ViewerWindow.WM_SYSKEYDOWN) || (msg.Msg == ViewerWindow.WM_KEYDOWN))
 			{
 				switch (keyData)
 				{

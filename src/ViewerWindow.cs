@@ -47,8 +47,8 @@ namespace ModelingViewer
         /// Key-down window messages; ProcessCmdKey acts only on these, so key-up and other messages
         /// pass straight through.
         /// </summary>
-        private const int WM_KEYDOWN = 0x100;
-        private const int WM_SYSKEYDOWN = 0x104;
+        internal const int WM_KEYDOWN = 0x100;
+        internal const int WM_SYSKEYDOWN = 0x104;
 
         private ModelViewerControl viewer;
         private ModelViewerControl viewerwindow;
