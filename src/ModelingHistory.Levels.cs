@@ -129,11 +129,6 @@ namespace ModelingViewer
             return dot < 0 ? name : name.Substring(0, dot);
         }
 
-        public Clustering ClusteringLayerLevel_Get(int i)
-        {
-            return ClusteringLayerLevels[i];
-        }
-
         public int CurrentClusteringLayerLevel_Get()
         {
             return CurrentLevel.Val.Level;

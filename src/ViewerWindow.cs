@@ -1040,7 +1040,6 @@ namespace ModelingViewer
             tsbLoD.DropDownItems.Clear();
             for (int i = hist.ClusteringLayerLevels.Count - 1; i >= 0; i--)
             {
-                Clustering localclust = hist.ClusteringLayerLevel_Get(i);
                 string localname = hist.ClusteringLayerNames[i];
                 tsbLoD.DropDownItems.Add(CreateToolStrip_Text("" + i + ":" + localname, delegate(object o, EventArgs e)
                 {

@@ -144,7 +144,7 @@ namespace ModelingViewer.Tests
         [Fact]
         public void CacheViewablesFillsTheRangeUpToMost()
         {
-            var layer = h.ClusteringLayerLevel_Get(0);
+            var layer = h.ClusteringLayerLevels[0];
             var clusters = layer.GetClusters();
             Func<int[]> cached = () => Enumerable.Range(0, clusters.Count).Where(i => clusters[i].viewable != null).ToArray();
             layer.CacheViewables(2, 3, 10);

@@ -45,7 +45,7 @@ namespace ModelingViewer.Tests
         public void PrintTuplesInfoCountsRunsOfOneToThreeNames()
         {
             var h = Made();
-            var s = Sections(Capture(() => h.PrintTuplesInfo(h.ClusteringLayerLevel_Get(0).GetClusters())));
+            var s = Sections(Capture(() => h.PrintTuplesInfo(h.ClusteringLayerLevels[0].GetClusters())));
             Assert.Equal(new Dictionary<string, int> { { "x.a", 2 }, { "x.b", 1 } }, s["1-grams"]);
             Assert.Equal(new Dictionary<string, int> { { "x.a | x.a", 1 }, { "x.a | x.b", 1 } }, s["2-grams"]);
             Assert.Equal(new Dictionary<string, int> { { "x.a | x.a | x.b", 1 } }, s["3-grams"]);

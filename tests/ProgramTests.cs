@@ -196,7 +196,7 @@ namespace ModelingViewer.Tests
             // vertex 0 is selected in snapshot 0 only; vertex 1 never
             var hist = TestSupport.LoadText("snapshot select.vertex", "v 0 0 0 0 s", "v 1 1 0 0", "e 0 1",
                 "snapshot topo.extrude", "v 0 0 0 0", "v 1 1 0 0", "e 0 1");
-            var cl = hist.ClusteringLayerLevel_Get(0).GetClusters();
+            var cl = hist.ClusteringLayerLevels[0].GetClusters();
             var tag = new FilteringVertexTag("t", "t", true);
             var untag = new UnFilteringVertexTag("u", "t", true);
             var hl = new FilteringVertexHighlightedTag("h", true);
