@@ -444,7 +444,6 @@ namespace ModelingViewer
 
         private void ProcessViewable()
         {
-            Cluster processedcluster = null;
             // Polls every 5 ms until reprocessing is requested or the history signals shutdown,
             // then asks for a redraw.
             while (!ModelingHistory.ENDING)
@@ -457,8 +456,6 @@ namespace ModelingViewer
                     return;
 
                 reprocess = false;
-
-                processedcluster = cluster;
 
                 if (reprocess)
                     continue;
