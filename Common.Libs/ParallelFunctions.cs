@@ -16,7 +16,6 @@ namespace Common.Libs.ParallelFunctions
         }
     }
 
-    // Apart from Timer, whose name callers alias.
     public static class ParallelExtensions
     {
         /// <summary>Calls action(item, index) once for every index, in parallel.</summary>
